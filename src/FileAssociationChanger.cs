@@ -124,9 +124,7 @@ namespace FileAssociations
                     iconRegKey?.Close();
 
                     // ReSharper disable once StringLiteralTypo
-                    var perceivedTypeRegKey = shellExtRegKey.CreateSubKey("PerceivedType");
-                    perceivedTypeRegKey?.SetValue(null, association.PerceivedType);
-                    perceivedTypeRegKey?.Close();
+                    shellExtRegKey.SetValue("PerceivedType", association.PerceivedType);
 
                     shellExtRegKey.Close();
                 }
@@ -209,20 +207,20 @@ namespace FileAssociations
         public static void EnsureDisAssociation(params FileAssociationItem[] associations)
         {
             foreach (var assoc in associations)
-                DisAssociation(assoc.Extension, assoc.ActionKey, true, false);
+                DisAssociation(assoc.Extension, assoc.ProgId, assoc.ActionKey, true, false);
             NativeMethods.SHChangeNotify(HChangeNotifyEventID.SHCNE_ASSOCCHANGED, HChangeNotifyFlags.SHCNF_FLUSH,
                 IntPtr.Zero, IntPtr.Zero);
         }
 
         /// <summary>
-        /// Removes the extension only when it currently maps to a ProgId, and deletes whatever
-        /// ProgId it names, even one this tool did not create. Failures are ignored. A notice is
-        /// sent only when madeChanges is true and isChanges is false.
+        /// Removes the extension and its ProgId only when the extension currently maps to that
+        /// ProgId, so another program's association is left alone. Failures are ignored. A notice
+        /// is sent only when madeChanges is true and isChanges is false.
         /// </summary>
-        public static void DisAssociation(string extension, string actionKey, bool madeChanges, bool isChanges)
+        public static void DisAssociation(string extension, string progId, string actionKey, bool madeChanges, bool isChanges)
         {
             var fileTypeKey = GetFileTypeKey(extension);
-            if (fileTypeKey != null)
+            if (fileTypeKey != null && fileTypeKey == progId)
             {
                 try
                 {
@@ -285,10 +283,13 @@ namespace FileAssociations
                     {
                         foreach (var keyName in keyNames)
                         {
-                            // This existence check is opened without being closed;
                             // DeleteSubKeyTree is told not to throw when the key is missing.
-                            if (regKey.OpenSubKey(keyName) != null)
+                            var existingKey = regKey.OpenSubKey(keyName);
+                            if (existingKey != null)
+                            {
+                                existingKey.Close();
                                 regKey.DeleteSubKeyTree(keyName, false);
+                            }
                         }
                     }
                 }

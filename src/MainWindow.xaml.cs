@@ -24,7 +24,7 @@ namespace FileAssociations
             // Each .ico file in the Icon folder defines one extension. For example, mp4.ico gives
             // ".mp4", ProgId "SFVIP.mp4" and the "play" verb.
             var iconDir = new DirectoryInfo($@"{baseDirPath}\Icon");
-            var fileInfos = iconDir.GetFiles("*.ico", SearchOption.TopDirectoryOnly);
+            var fileInfos = iconDir.Exists ? iconDir.GetFiles("*.ico", SearchOption.TopDirectoryOnly) : new FileInfo[0];
 
             if (fileInfos.Length > 0)
             {

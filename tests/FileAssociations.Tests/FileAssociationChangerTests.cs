@@ -95,14 +95,19 @@ namespace FileAssociations
         }
 
         [Fact]
-        public void Unassociate_LeavesAnExtensionThatNamesNoProgId()
+        public void Unassociate_LeavesWhatItDidNotWrite()
         {
             Registry.CurrentUser.CreateSubKey($@"Software\Classes\{_media.Extension}\DefaultIcon").Close();
+            // Another program's association: the extension names a ProgId that is not the item's.
+            using (var regKey = Registry.CurrentUser.CreateSubKey($@"Software\Classes\{_playlist.Extension}"))
+                regKey.SetValue(null, _media.ProgId);
+            Registry.CurrentUser.CreateSubKey($@"Software\Classes\{_media.ProgId}\shell\open\command").Close();
 
-            FileAssociationChanger.DisAssociation(_media.Extension, _media.ActionKey, false, true);
+            FileAssociationChanger.EnsureDisAssociation(_media, _playlist);
 
             Assert.True(Exists($@"Software\Classes\{_media.Extension}\DefaultIcon"));
-            Assert.Null(FileAssociationChanger.GetFileTypeKey(_playlist.Extension));
+            Assert.True(Exists($@"Software\Classes\{_media.ProgId}\shell\open\command"));
+            Assert.Equal(_media.ProgId, FileAssociationChanger.GetFileTypeKey(_playlist.Extension));
         }
     }
 }
