@@ -129,32 +129,32 @@ namespace FileAssociations
                     shellExtRegKey.Close();
                 }
 
-                var shellOpt = Registry.CurrentUser.CreateSubKey($@"Software\Classes\{association.ProgId}", true);
-                if (shellOpt != null)
+                var progIdRegKey = Registry.CurrentUser.CreateSubKey($@"Software\Classes\{association.ProgId}", true);
+                if (progIdRegKey != null)
                 {
-                    shellOpt.SetValue(null, association.FileTypeDescription);
+                    progIdRegKey.SetValue(null, association.FileTypeDescription);
 
-                    var iconRegKey = shellOpt.CreateSubKey("DefaultIcon");
+                    var iconRegKey = progIdRegKey.CreateSubKey("DefaultIcon");
                     iconRegKey?.SetValue(null, $"\"{association.IconFilePath}\"");
                     iconRegKey?.Close();
 
-                    var commandRegKey = shellOpt.CreateSubKey($@"shell\{association.ActionKey}\command");
+                    var commandRegKey = progIdRegKey.CreateSubKey($@"shell\{association.ActionKey}\command");
                     // Quoting both the executable and %1 keeps paths with spaces intact; %1 is
                     // replaced by the file being opened.
                     commandRegKey?.SetValue(null, $"\"{association.ApplicationFilePath}\" \"%1\"");
                     commandRegKey?.Close();
 
-                    shellOpt.Close();
+                    progIdRegKey.Close();
                 }
                 #endregion
 
                 #region Create context menu
                 // ReSharper disable once StringLiteralTypo
-                var fileExtExtKey = Registry.CurrentUser.CreateSubKey(fileExtKey, true);
-                if (fileExtExtKey != null)
+                var fileExtRegKey = Registry.CurrentUser.CreateSubKey(fileExtKey, true);
+                if (fileExtRegKey != null)
                 {
                     // ReSharper disable StringLiteralTypo
-                    var oplRegKey = fileExtExtKey.CreateSubKey("OpenWithList");
+                    var oplRegKey = fileExtRegKey.CreateSubKey("OpenWithList");
                     if (oplRegKey != null)
                     {
                         // "a" is the single slot listed in MRUList, so the player is the only
@@ -167,14 +167,14 @@ namespace FileAssociations
                         oplRegKey.Close();
                     }
 
-                    var opwRegKey = fileExtExtKey.CreateSubKey("OpenWithProgids");
+                    var opwRegKey = fileExtRegKey.CreateSubKey("OpenWithProgids");
                     if (opwRegKey != null)
                     {
                         opwRegKey.SetValue(association.ProgId, new byte[0], RegistryValueKind.None);
                         opwRegKey.Close();
                     }
 
-                    var upRegKey = fileExtExtKey.CreateSubKey("UserChoice");
+                    var upRegKey = fileExtRegKey.CreateSubKey("UserChoice");
                     if (upRegKey != null)
                     {
                         upRegKey.SetValue("ProgId", association.ProgId);
@@ -182,7 +182,7 @@ namespace FileAssociations
                     }
                     // ReSharper restore StringLiteralTypo
 
-                    fileExtExtKey.Close();
+                    fileExtRegKey.Close();
                 }
                 #endregion
 
@@ -256,11 +256,11 @@ namespace FileAssociations
             string fileType;
             try
             {
-                var fileExtPerm = Registry.CurrentUser.OpenSubKey($@"Software\Classes\{extension}");
-                if (fileExtPerm != null)
+                var shellExtRegKey = Registry.CurrentUser.OpenSubKey($@"Software\Classes\{extension}");
+                if (shellExtRegKey != null)
                 {
-                    fileType = (string)fileExtPerm.GetValue(null);
-                    fileExtPerm.Close();
+                    fileType = (string)shellExtRegKey.GetValue(null);
+                    shellExtRegKey.Close();
                 }
                 else fileType = null;
             }
