@@ -154,31 +154,31 @@ namespace FileAssociations
                 if (fileExtRegKey != null)
                 {
                     // ReSharper disable StringLiteralTypo
-                    var oplRegKey = fileExtRegKey.CreateSubKey("OpenWithList");
-                    if (oplRegKey != null)
+                    var openWithListRegKey = fileExtRegKey.CreateSubKey("OpenWithList");
+                    if (openWithListRegKey != null)
                     {
                         // "a" is the single slot listed in MRUList, so the player is the only
                         // entry the Open With list records.
-                        oplRegKey.SetValue("a", Path.GetFileName(association.ApplicationFilePath));
+                        openWithListRegKey.SetValue("a", Path.GetFileName(association.ApplicationFilePath));
                         // An empty value of kind None registers the ProgId by its name alone; the
                         // data is not used.
-                        oplRegKey.SetValue(association.ProgId, new byte[0], RegistryValueKind.None);
-                        oplRegKey.SetValue("MRUList", "a");
-                        oplRegKey.Close();
+                        openWithListRegKey.SetValue(association.ProgId, new byte[0], RegistryValueKind.None);
+                        openWithListRegKey.SetValue("MRUList", "a");
+                        openWithListRegKey.Close();
                     }
 
-                    var opwRegKey = fileExtRegKey.CreateSubKey("OpenWithProgids");
-                    if (opwRegKey != null)
+                    var openWithProgidsRegKey = fileExtRegKey.CreateSubKey("OpenWithProgids");
+                    if (openWithProgidsRegKey != null)
                     {
-                        opwRegKey.SetValue(association.ProgId, new byte[0], RegistryValueKind.None);
-                        opwRegKey.Close();
+                        openWithProgidsRegKey.SetValue(association.ProgId, new byte[0], RegistryValueKind.None);
+                        openWithProgidsRegKey.Close();
                     }
 
-                    var upRegKey = fileExtRegKey.CreateSubKey("UserChoice");
-                    if (upRegKey != null)
+                    var userChoiceRegKey = fileExtRegKey.CreateSubKey("UserChoice");
+                    if (userChoiceRegKey != null)
                     {
-                        upRegKey.SetValue("ProgId", association.ProgId);
-                        upRegKey.Close();
+                        userChoiceRegKey.SetValue("ProgId", association.ProgId);
+                        userChoiceRegKey.Close();
                     }
                     // ReSharper restore StringLiteralTypo
 
