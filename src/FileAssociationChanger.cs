@@ -284,12 +284,7 @@ namespace FileAssociations
                         foreach (var keyName in keyNames)
                         {
                             // DeleteSubKeyTree is told not to throw when the key is missing.
-                            var existingKey = regKey.OpenSubKey(keyName);
-                            if (existingKey != null)
-                            {
-                                existingKey.Close();
-                                regKey.DeleteSubKeyTree(keyName, false);
-                            }
+                            regKey.DeleteSubKeyTree(keyName, false);
                         }
                     }
                 }
